@@ -282,12 +282,9 @@ public class MetricsRecorderInterop : IMetricsRecorderInterop {
     [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool CancelDurationEventForAccount(int accountId, ulong durationEventId);
 
-    /// <summary>
-    /// Unlike the other bool returns, this one has no U1 attribute, so it is marshalled as a
-    /// four-byte Win32 BOOL.
-    /// </summary>
     [DllImport(RecorderDllName, EntryPoint = "add_duration_event_for_account",
                CallingConvention = CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool AddDurationEventForAccount(int accountId, int eventCode, long durationMs);
 
     [DllImport(RecorderDllName, EntryPoint = "increment_summarized_metric_for_account",

@@ -219,10 +219,7 @@ namespace Google.Play.Games.Metrics
         {
             ClearcutDiagnostics.RecordEvent(eventCode);
 
-            // Starts false so that a caught exception still reaches the account check below and
-            // raises AccountIdNotFound, unlike the other methods.
-            var interopCallSucceeded = false;
-
+            bool interopCallSucceeded;
             try
             {
                 var bytes = recordDetails?.ToByteArray();
@@ -234,6 +231,7 @@ namespace Google.Play.Games.Metrics
             catch (Exception e)
             {
                 _log.Error($"Failed to increment summarized metric for event {eventCode}, {e}");
+                return;
             }
 
             CheckForAccountId(interopCallSucceeded);
