@@ -41,7 +41,7 @@ namespace Google.Play.Games.Observables
 
             try
             {
-                var cancelled = new TaskCompletionSource<bool>();
+                var cancelled = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 using (_ct.Register(() => cancelled.TrySetResult(true)))
                 {
                     var hasLast = false;

@@ -1,4 +1,5 @@
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Google.Play.Games.Observables
 {
@@ -14,6 +15,6 @@ namespace Google.Play.Games.Observables
     {
         /// <returns>Whether every live enumeration took in the newest commit and waits for the
         /// next one within a fixed timeout.</returns>
-        System.Threading.Tasks.Task<bool> WaitUntilIdleAsync();
+        Task<bool> WaitUntilIdleAsync();
     }
 }
