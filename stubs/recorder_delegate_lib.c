@@ -81,6 +81,9 @@ static int find_account(int32_t id) {
   return -1;
 }
 
+/* Account 0 stands for a global call, which needs no registered account. */
+static bool known_account(int32_t id) { return id == 0 || find_account(id) >= 0; }
+
 static int64_t now_ms(void) {
   struct timespec now;
   clock_gettime(CLOCK_MONOTONIC, &now);
@@ -109,7 +112,7 @@ static void line(int32_t account_id, const char *format, ...) {
 /* Records an event call; false, recording nothing, when the account is not registered. */
 static bool record(int32_t account_id, const uint8_t *details, int32_t size, const char *format, ...) {
   pthread_mutex_lock(&mutex);
-  bool known = account_id == 0 || find_account(account_id) >= 0;
+  bool known = known_account(account_id);
   if (known) {
     va_list args;
     va_start(args, format);
@@ -150,7 +153,7 @@ static void clear_accounts(void) {
 static uint64_t start_duration(int32_t account_id, int32_t code) {
   pthread_mutex_lock(&mutex);
   uint64_t id = 0;
-  if ((account_id == 0 || find_account(account_id) >= 0) && duration_count < MAX_ITEMS) {
+  if (known_account(account_id) && duration_count < MAX_ITEMS) {
     id = next_duration_id++;
     durations[duration_count++] = (duration){id, account_id, code, now_ms()};
   }
@@ -165,7 +168,7 @@ static bool finish_duration(int32_t account_id, uint64_t id, const char *call) {
   for (int i = 0; i < duration_count; i++) {
     if (durations[i].id == id && durations[i].account == account_id) found = i;
   }
-  if (account_id != 0 && find_account(account_id) < 0) found = -1;
+  if (!known_account(account_id)) found = -1;
   if (found >= 0) {
     duration d = durations[found];
     if (call) line(account_id, "%s event=%d duration=%lld", call, d.code, (long long)(now_ms() - d.start_ms));
