@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using System.Threading.Tasks;
-using Google.Play.Games.Logging;
 using Google.Play.Games.Observables;
 
 namespace Google.Play.Games.Metrics

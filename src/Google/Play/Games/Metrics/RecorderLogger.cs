@@ -1,5 +1,4 @@
 using System;
-using Google.Play.Games.Logging;
 using Google.Play.Games.Observables;
 
 namespace Google.Play.Games.Metrics

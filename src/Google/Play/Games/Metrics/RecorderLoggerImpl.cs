@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using Google.Hpe.Utils;
 using Google.Play.Games.Logging;

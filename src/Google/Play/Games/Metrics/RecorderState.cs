@@ -1,9 +1,7 @@
-using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Google.Hpe.Shared.V1;
-using Google.Hpe.Utils;
 using Google.Play.Games.Observables;
 
 namespace Google.Play.Games.Metrics

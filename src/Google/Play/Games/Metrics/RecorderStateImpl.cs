@@ -1,18 +1,14 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Remoting.Messaging;
 using Google.Hpe.Shared.V1;
 using Google.Hpe.Utils;
 using Google.Hpe.Utils.SystemNative;
-using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;
 using Google.Protobuf;
 using Logger = Google.Play.Games.Logging.Logger;
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
-using System.Runtime.ConstrainedExecution;
 using System.Threading;
 
 namespace Google.Play.Games.Metrics
