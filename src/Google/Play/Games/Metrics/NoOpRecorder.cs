@@ -29,7 +29,7 @@ namespace Google.Play.Games.Metrics
             return new SessionInvariants();
         }
 
-        public virtual void MergeSessionInvariants(SessionInvariants sessionVariants)
+        public virtual void MergeSessionInvariants(SessionInvariants sessionInvariants)
         {
         }
 
