@@ -116,7 +116,7 @@ namespace Google.Play.Games.Metrics
         {
             // Idle means the merge signal has no pending work; other activity, such as native
             // logging calls, is not covered.
-            return await ((IAsyncObservableTestInterface<bool>)MergedGlobalStateSignal.ForTests).WaitUntilIdleAsync();
+            return await MergedGlobalStateSignal.ForTests.WaitUntilIdleAsync();
         }
 
         /// <summary>
