@@ -234,11 +234,10 @@ namespace Google.Play.Games.Metrics
         public override AsyncStateChangeEnumerable<GlobalState> LatestMergedGlobalStateAsync(
             CancellationToken ct)
         {
-            LinkedCancellationToken ct_ =
-                LinkedCancellationToken.Create(_mergedGlobalStateCt.Token, ct);
             // Each signal re-reads the full state via GetGlobalState, so a subscriber may see null
             // if that read fails.
-            return MergedGlobalStateSignal.LatestChangesOfAsync(_ => GetGlobalState(), ct_);
+            return MergedGlobalStateSignal.LatestChangesOfAsync(_ => GetGlobalState(),
+                LinkedCancellationToken.Create(_mergedGlobalStateCt.Token, ct));
         }
         
         public override void MergeGlobalState(GlobalState globalState)
@@ -331,7 +330,7 @@ namespace Google.Play.Games.Metrics
             }
         }
 
-            public override void AddTestCode(int testCode)
+        public override void AddTestCode(int testCode)
         {
             if (_initializationState.Value == RecorderInitialized)
             {
